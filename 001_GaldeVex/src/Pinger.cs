@@ -153,7 +153,7 @@ namespace GaldeVex
                         receiveCount++;
 
                         //最短応答時間の計算
-                        if (min == 0 || reply.RoundtripTime < min)
+                        if (receiveCount == 1 || reply.RoundtripTime < min)
                         {
                             min = reply.RoundtripTime;
                         }
