@@ -46,7 +46,7 @@ namespace Tests {
                 string text = File.ReadAllText(saveFile);
                 JArray records = JArray.Parse(text);
                 Assert.Equal(3, records.Count);
-                Assert.Equal("[" + string.Concat(records.Select(r => r + "," + Environment.NewLine)) + "]", text);
+                Assert.Equal("[" + string.Join(",", records.Select(r => r + Environment.NewLine)) + "]", text);
                 Assert.Equal("1,16,255", (string)records[0]["Data"]);
                 Assert.Equal("Print Spooler,running", (string)records[0]["InsertionStrings"]);
                 Assert.Equal("NT AUTHORITY\\NETWORK SERVICE", (string)records[1]["User"]);

@@ -91,7 +91,7 @@ namespace GaldeVex
         /// <returns>Pingの実行結果</returns>
         public static PingEntry Ping(string hostname, int timeout, int count, int bufferSize)
         {
-            Ping ping = new Ping();
+            using Ping ping = new Ping();
             PingOptions pingOptions = new PingOptions();
             // DontFragment means a buffer larger than the path allows is not split, so such probes
             // fail instead of being fragmented.
@@ -263,7 +263,7 @@ namespace GaldeVex
             if (timeout < 1)
                 throw new ArgumentException("Timeout value must be higher than 0.");
 
-            Ping pinger = new Ping();
+            using Ping pinger = new Ping();
             // TTL starts at 1 so the first probe expires at the first router; DontFragment is set
             // as the second argument.
             PingOptions pingerOptions = new PingOptions(1, true);

@@ -196,9 +196,9 @@ namespace QuaraLin {
                         { "User", row["User"] != null ? row["User"].ToString() : "" }
                     };
 
-                    // Each record is written as indented JSON followed by a comma, including the
-                    // last one, before the closing bracket.
-                    sw.WriteLine(JsonConvert.SerializeObject(dict, Formatting.Indented) + ",");
+                    // Each record is written as indented JSON, preceded by a comma from the second
+                    // record on, so the file is a valid JSON array.
+                    sw.WriteLine((count > 1 ? "," : "") + JsonConvert.SerializeObject(dict, Formatting.Indented));
                     if (maxCount > 0 && count >= maxCount) {
                         break;
                     }
