@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 
 namespace GaldeVex
 {

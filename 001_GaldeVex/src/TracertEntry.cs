@@ -1,6 +1,4 @@
-using System.Linq;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 
 namespace GaldeVex
 {
