@@ -189,7 +189,7 @@ namespace GaldeVex
             }
 
             //成功数があれば、SuccessをTrue
-            successFlg = receiveCount > 0 ? true : false;
+            successFlg = receiveCount > 0;
 
             //成功時の処理
             if (successFlg)
@@ -215,7 +215,7 @@ namespace GaldeVex
             }
 
             //返却用のPingEntryの作成
-            PingEntry pingEntry = new PingEntry
+            return new PingEntry
             {
                 Hostname = hostname,                                //接続先のホスト名
                 BufferSize = bufferSize,                            //送信バッファサイズ
@@ -231,8 +231,6 @@ namespace GaldeVex
                 SuccessFlg = successFlg,                            //Pingに成功したか
                 Message = message,                                  //エラーメッセージ
             };
-
-            return pingEntry;
         }
 
         /// <summary>Tracertの文字列を返す</summary>
@@ -244,8 +242,7 @@ namespace GaldeVex
         {
             // The returned sequence is lazy; FormatTrace enumerates it once, which is when the
             // probes are actually sent.
-            var route = Tracert(address, timeout, maxHops);
-            return FormatTrace(address, maxHops, route);
+            return FormatTrace(address, maxHops, Tracert(address, timeout, maxHops));
         }
 
         /// <summary>TracertEntryの配列で、Tracertの結果を返す</summary>
