@@ -247,15 +247,15 @@ namespace QuaraLin {
                 // OfType skips any result that is not a ManagementObject instead of throwing on
                 // the cast.
                 var rows = searcher.Get().OfType<ManagementObject>();
-                JArray rows2 = new JArray();
+                JArray jsonRows = new JArray();
                 foreach (ManagementObject row in rows) {
-                    rows2.Add(GetProperties(row));
+                    jsonRows.Add(GetProperties(row));
                 }
 
                 re.Add("result", "true");
                 re.Add("error", "");
-                re.Add("rows", rows2);
-                re.Add("count", rows2.Count);
+                re.Add("rows", jsonRows);
+                re.Add("count", jsonRows.Count);
             } catch (Exception ee) {
                 re.Add("result", "false");
                 re.Add("error", ee.Message);
@@ -263,9 +263,9 @@ namespace QuaraLin {
             return re.ToString();
         }
 
-        private static JObject GetProperties(ManagementObject rows) {
+        private static JObject GetProperties(ManagementObject row) {
             JObject re = new JObject();
-            foreach (PropertyData prop in rows.Properties) {
+            foreach (PropertyData prop in row.Properties) {
                 // Only string arrays are joined with commas; an array of any other element type is
                 // stored as an empty string.
                 if (prop.IsArray) {
