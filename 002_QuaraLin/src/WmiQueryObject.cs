@@ -145,7 +145,7 @@ namespace QuaraLin {
         }
 
         private string QueryAndSave(string saveFilePath, ManagementScope scope, ObjectQuery query, int maxCount, int watchDogTimeout) {
-            var start = System.DateTime.Now;
+            var start = DateTime.Now;
             JObject rsp = new JObject();
             StreamWriter sw = null;
             try {
@@ -154,7 +154,7 @@ namespace QuaraLin {
                 // they arrive, without the whole result being buffered first.
                 option.Rewindable = false;
                 option.ReturnImmediately = true;
-                sw = new StreamWriter(saveFilePath, false, System.Text.Encoding.UTF8);
+                sw = new StreamWriter(saveFilePath, false, Encoding.UTF8);
 
                 var searcher = new ManagementObjectSearcher(scope, query, option);
                 var rows = searcher.Get();
@@ -205,7 +205,7 @@ namespace QuaraLin {
                     // The watchdog is checked only after a record has been written, so at least
                     // one record is always saved when any arrives; a timeout of zero or less
                     // disables the check. The value is milliseconds, unlike timeoutSec.
-                    if (watchDogTimeout > 0 && (System.DateTime.Now - start).TotalMilliseconds >= watchDogTimeout) {
+                    if (watchDogTimeout > 0 && (DateTime.Now - start).TotalMilliseconds >= watchDogTimeout) {
                         break;
                     }
                 }
@@ -227,7 +227,7 @@ namespace QuaraLin {
                 if (File.Exists(saveFilePath)) {
                     try {
                         File.Delete(saveFilePath);
-                    } catch (System.IO.IOException) { }
+                    } catch (IOException) { }
                 }
             } finally {
                 // Runs after the catch as well; sw is set to null there, so the writer is never
@@ -288,7 +288,7 @@ namespace QuaraLin {
         private static string GetDmtfFromDateTime(string dateTime) {
             // Parsing uses the current culture of the thread, so the accepted input format depends
             // on the machine settings.
-            return WmiQueryObject.GetDmtfFromDateTime(Convert.ToDateTime(dateTime));
+            return GetDmtfFromDateTime(Convert.ToDateTime(dateTime));
         }
 
         private static string GetDateTimeFromDmtfDate(string dateTime) {
